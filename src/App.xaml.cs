@@ -1,9 +1,4 @@
 using System.Windows;
-using MelteLin.Helpers;
-using MelteLin.MVVM;
-using MelteLin.TaskExtentions;
-using MelteLin.ThemeHelpers;
-using MelteLin.UserHelpers;
 
 namespace WeldeNix {
     /// <summary>

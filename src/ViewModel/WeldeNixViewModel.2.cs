@@ -4,7 +4,6 @@ using System.Security;
 using DomainLogicWrapper;
 using WeldeNix.Localization;
 using Prism.Commands;
-using WpfLocalization;
 using WeldeNix.Common.Authentication;
 
 namespace WeldeNix.ViewModel
@@ -73,60 +72,6 @@ namespace WeldeNix.ViewModel
             return false;
         }
 
-        /// <summary>
-        /// Performs the actual Change User Pin operation according to token's compatibility.
-        /// </summary>
-        private async void ExecuteChangeUserPin()
-        {
-            // This state is reset before the null check below. Cancelling with an empty field
-            // still clears the pending change flag and the expired mark.
-            _tokenToRename = null;
-            _tokenToChangeUserPin.IsPinChangeNeeded = false;
-            CheckTokenRename();
-            // First throws if the matrix has no entry for this token.
-            CertificateInfoMatrix.First(x => x.Id == _tokenToChangeUserPin.Id).IsExpired = false;
-            ShowChangeUserPinSubWindow = false; // Dismiss Change User Pin sub window.
-
-            if (_currentUserPin == null || _newUserPin == null)
-            {
-                return;
-            }
-
-            try
-            {
-                // An "already logged in" result is tolerated. Any other failure, such as a wrong
-                // current PIN, skips the change and is reported below.
-                AuthenticateCurrentPin(_modules[TokenIndex], _currentUserPin);
-                _tokenToChangeUserPin.Pin = _newUserPin;
-                // The new PIN is handed over through the token's Pin. ChangeModuleUserPin reads it
-                // into _newUserPin and clears it afterwards.
-                await ChangeModuleUserPin(_modules[TokenIndex]);
-                // The registry is updated only when the change did not throw.
-                RegistryHandler.SetPin(_newUserPin);
-            }
-            catch (ManagedModulePinSafetyWarningException)
-            {
-                PinWarningMessage = GetResourceString("Text_CertHandler_PinSafetyWarning");
-            }
-            catch (ManagedModulePinAlmostExpiredException)
-            {
-                PinWarningMessage = GetResourceString("Text_CertHandler_PinChange");
-            }
-            catch (ManagedModulePinExpiredException)
-            {
-                ShowErrorMessageBox(GetResourceString("Text_CertHandler_PinChange"));
-            }
-            catch (ManagedModuleInvalidPinException)
-            {
-                ShowInvalidPinMessageBox();
-            }
-            catch (Exception exception)
-            {
-                Utility._logger.Error("Unexpected exception while changing user pin: ", exception);
-                ShowErrorMessageBox(GetResourceString("Text_CertHandler_PinExchange"));
-            }
-        }
-
         private void AuthenticateCurrentPin(ManagedModule module, SecureString pin)
         {
             var authenticator = new TokenAuthenticator(ref module);
@@ -140,32 +85,6 @@ namespace WeldeNix.ViewModel
                 // if the logged in user pin equals the user pin entered by
                 // the user.
             }
-        }
-
-        /// <summary>
-        /// Performs change user pin operation according to token type
-        /// </summary>
-        private async System.Threading.Tasks.Task ChangeModuleUserPin(ManagedModule module)
-        {
-            await System.Threading.Tasks.Task.Run(() =>
-                                                  {
-                                                      // The same lock as login, so a PIN change never
-                                                      // overlaps a login on that module.
-                                                      lock (module)
-                                                      {
-                                                          // _newUserPin points to the token's SecureString.
-                                                          // Clearing it below also empties _newUserPin.
-                                                          _newUserPin = _tokenToChangeUserPin.Pin;
-
-                                                          module.changeUserPIN(_currentUserPin, _newUserPin);
-                                                          if (_tokenToChangeUserPin.Pin != null)
-                                                          {
-                                                              _tokenToChangeUserPin.Pin.Clear();
-                                                          }
-
-                                                          CheckIfTokenToRenameIsUnplugged();
-                                                      }
-                                                  });
         }
 
         /// <summary>

@@ -10,9 +10,7 @@ using System.Windows;
 using System.Windows.Media;
 using DomainLogicWrapper;
 using WeldeNix.Localization;
-using WeldeNix.View;
 using MahApps.Metro.Controls;
-using WpfLocalization;
 using WeldeNix.Common.Authentication;
 
 namespace WeldeNix.ViewModel
@@ -697,7 +695,6 @@ namespace WeldeNix.ViewModel
                 // the background certificate read before the list is displayed.
                 await Application.Current.Dispatcher.Invoke(LoadCertificatesFromModule);
                 DisplayCertificateList();
-                CheckTokenRename();
             }
             finally
             {
@@ -795,7 +792,6 @@ namespace WeldeNix.ViewModel
             }
             catch (AggregateException ex)
             {
-                ShowToken(Tokens[TokenIndex]);
                 ShowErrorMessageBox((GetResourceString("Text_Load_Certificate_List_Error")) + ". " + ex.Message);
             }
         }
@@ -810,155 +806,6 @@ namespace WeldeNix.ViewModel
             var certificate = new X509Certificate2();
             certificate.Import(rawData);
             return certificate;
-        }
-
-        /// <summary>
-        /// Executes logging in.
-        /// </summary>
-        public async void LogIn()
-        {
-            _tokenToLogin = Tokens[TokenIndex];
-            PinLabel = _tokenToLogin.IsPinChangeNeeded
-                           ? GetResourceString("Text_Enter_Current_Pin", _currentCulture)
-                           : GetResourceString("Text_Enter_Pin", _currentCulture);
-            PinMask = _tokenToLogin.IsPinChangeNeeded ? PinMaskType.CurrentPin : PinMaskType.GenericPin;
-            // FIPS-mode tokens accept PINs of at most 8 characters.
-            MaxPinLength = (ManagedTokenTypes.FipsMode == _tokenToLogin.Type) ? 8 : DefaultMaxPinLength;
-
-            var loginResult = await _pinDialog.ShowDialog(this);
-            // Zero is the result that confirms the PIN dialog. Any other value skips the login.
-            if (loginResult == 0)
-            {
-                await ExecuteLogin();
-            }
-        }
-
-        /// <summary>
-        /// Executes actual login.
-        /// </summary>
-        public async System.Threading.Tasks.Task ExecuteLogin()
-        {
-            // The token is looked up again by Id because a refresh during the dialog may have
-            // replaced or removed it. If it is gone, nothing happens.
-            _tokenToLogin = Tokens.FirstOrDefault(x => x.Id == _tokenToLogin.Id);
-            if (_tokenToLogin == null)
-            {
-                return;
-            }
-
-            try
-            {
-                await LoginModule(_modules[TokenIndex]);
-                Tokens[TokenIndex].IsLoggedIn = true;
-                Tokens[TokenIndex].Pin = _tokenToLogin.Pin;
-                // The PIN is saved only after a successful login, and only when the user asked for
-                // it.
-                if (_tokenToLogin.IsSaveChecked)
-                {
-                    _registry.SetPin(_tokenToLogin.Pin);
-                }
-            }
-            catch (ManagedModulePinSafetyWarningException)
-            {
-                PinWarningMessage = GetResourceString("Text_CertHandler_PinSafetyWarning");
-            }
-            catch (ManagedModulePinAlmostExpiredException)
-            {
-                PinWarningMessage = GetResourceString("Text_CertHandler_PinChange");
-            }
-            catch (ManagedModulePinExpiredException)
-            {
-                ShowErrorMessageBox(GetResourceString("Text_CertHandler_PinChange"));
-            }
-            catch (ManagedModuleLoginBlockedException)
-            {
-                ShowErrorMessageBox(GetResourceString("Text_CertHandler_Blocked"));
-            }
-            catch (ManagedModuleLoginFailureException loginFailureException)
-            {
-                // Counts of two or fewer are shown as zero, so the message reports a retry count
-                // only while more than two attempts remain. For example, 5 left shows 5, and 2
-                // left shows 0.
-                var remainingRetries = loginFailureException.NumberOfRetriesLeft > 2
-                                           ? loginFailureException.NumberOfRetriesLeft
-                                           : 0;
-                var message = string.Copy(GetResourceString("Text_CertHandler_Login_Failed"));
-                message = message.Replace("{0}", remainingRetries.ToString(_currentCulture));
-                ShowErrorMessageBox(message);
-            }
-            catch (ManagedModuleDeviceProblemException deviceProblemException)
-            {
-                ShowErrorMessageBox(string.Format(GetResourceString("Text_CertHandler_DeviceError"),
-                                                  deviceProblemException.Message));
-            }
-            catch (ManagedModuleException ex)
-            {
-                SetExceptionMessage(string.Format(GetResourceString("Format_Exception_ErrorCode"), ex.ErrorCode));
-            }
-            catch (Exception exception)
-            {
-                SetExceptionMessage(GetResourceString("Text_Exception_UnhandledSystemException") + exception.Message);
-                Utility._logger.Error("Unexpected error in login: ", exception);
-            }
-            finally
-            {
-                // This runs on every path, including failed logins. The PIN stays on the selected
-                // token only between the login call and this line. SetTokensLoggedInState later
-                // copies whatever Pin the old token holds, and TokenAutoLogin replays it.
-                Tokens[TokenIndex].Pin = null;
-            }
-        }
-
-        /// <summary>
-        /// Executes the login procedure.
-        /// </summary>
-        private async System.Threading.Tasks.Task LoginModule(ManagedModule module)
-        {
-            Token token = Tokens[TokenIndex];
-            await System.Threading.Tasks.Task.Run(delegate
-                                                  {
-                                                      // Locking the module serializes login with PIN
-                                                      // changes and other work that locks the same module
-                                                      // object.
-                                                      lock (module)
-                                                      {
-                                                          _pin = token.Pin;
-                                                          if (token.IsPinChangeNeeded)
-                                                          {
-                                                              module.loginExpiredPIN(_pin);
-
-                                                              // This blocks the worker thread until the user
-                                                              // answers the confirmation shown on the UI thread.
-                                                              if (UserWantsToChangePin().Result)
-                                                              {
-                                                                  ChangeModuleUserPin(module);
-                                                              }
-                                                          }
-                                                          else
-                                                          {
-                                                              module.login(_pin);
-                                                          }
-
-                                                          // The SecureString is cleared after use. It is the
-                                                          // same instance as token.Pin, so the token's PIN is
-                                                          // emptied too.
-                                                          _pin.Clear();
-                                                      }
-                                                  });
-        }
-
-        public async System.Threading.Tasks.Task<bool> UserWantsToChangePin()
-        {
-            string message = GetResourceString("Text_CertHandler_PinChange_Confirmation");
-            string caption = GetResourceString("Text_CertHandler_PinChange_Title");
-            // The dialog must run on the UI thread. The outer await unwraps the Task<bool>
-            // returned by the async delegate.
-            return await Application.Current.Dispatcher.Invoke(async delegate
-                                                                      {
-                                                                          ToggleUiTransparency = 0.5;
-                                                                          
-                                                                          return await ShowConfirmationMessage(message, caption);
-                                                                      });
         }
 
         /// <summary>

@@ -14,20 +14,14 @@ using System.Windows.Media;
 using DomainLogicWrapper;
 using WeldeNix.Common;
 using WeldeNix.Common.Authentication;
-using WeldeNix.Common.Communication;
 using WeldeNix.Common.Exceptions;
-using WeldeNix.Common.Model;
 using WeldeNix.Properties;
-using WeldeNix.Services;
-using WeldeNix.Services.Unplugged;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Prism.Commands;
-using Prism.Events;
 using Prism.Mvvm;
-using WpfLocalization;
 using DefaultSettings = WeldeNix.Properties.DefaultSettings;
 using UserSettings = WeldeNix.Properties.Settings;
 using System.IO.Compression;
@@ -347,10 +341,6 @@ namespace WeldeNix.ViewModel
             await ReplaceModuleListView();
 
             SetCertificateListSettings();
-
-            CheckTokenType();
-
-            if (_tokens.Count != 0) SetRetriableOperation();
 
             ShowSettingsWindow = false;
         }
@@ -726,34 +716,6 @@ namespace WeldeNix.ViewModel
             MiddlewareLogsPath = DefaultSettings.Default.MiddlewareLogsPath;
             ModuleListViewOption = DefaultSettings.Default.ModuleListViewOption;
         }
-
-        private async Task ReplaceModuleListView()
-        {
-            if (Tokens.Count == 0 || ModuleListViewOption == _currentModuleListViewOption) return;
-
-            //Save current token status - password status - in order to carry out into new moduleslist
-            Token currentToken = Tokens[TokenIndex];
-            bool isTokenAuthenticated = await _certificateManager.isAccessGranted(ref _modules[_tokenIndex]);
-
-            //Clear current pkiTabContent
-            TerminateToken();
-
-            //Create and open new ModuleList depending on user selection
-            GetTypedToken();
-
-            if (currentToken.Type == ManagedTokenTypes.ManagedTokenTypeMiddleware)
-                currentToken.Certificates.Clear();
-
-            Tokens.Insert(TokenIndex, currentToken);
-
-            if (isTokenAuthenticated)
-            {
-                await LoadTokenType(ref _modules[_tokenIndex]);
-                _isTokenAuthenticated = true;
-                SetMiddlewareTokenAuthenticatedComponents(false);
-            }
-
-        }
         #endregion
 
         #region RENAME TOKEN
@@ -941,32 +903,6 @@ namespace WeldeNix.ViewModel
             FinalizeAddCertificateOperation();
         }
 
-        private async Task AddCertificatesToToken(CertificateType certType, byte[] certificateRawData)
-        {
-            switch (certType)
-            {
-                case CertificateType.PfxP12:
-                    #region Password Protected Extension
-                    await AddPfxP12CertificatesToToken(certificateRawData);
-                    #endregion
-                    break;
-
-                case CertificateType.CerP7:
-                    #region No Password Extension
-                    await AddCerP7CertificatesToToken(certificateRawData, certType);
-                    #endregion
-                    break;
-
-                case CertificateType.UnknownExtension:
-                    #region Unknown Extension
-                    await DisplayMessage(MessageDialogType.Caution, GetResourceString(@"Text_Warning_Unknown_Certificate_Extension_Caption"), GetResourceString(@"Text_Warning_Unknown_Certificate_Extension"));
-
-                    _isCertificateManagerBusy = false;
-                    #endregion
-                    break;
-            }
-        }
-
         private string ParseAddCertificateError(Exception e)
         {
             int errorCode = e.HResult;
@@ -1008,105 +944,6 @@ namespace WeldeNix.ViewModel
             DisableButtons();
 
             _poller.Pause();
-        }
-
-        private async Task AddPfxP12CertificatesToToken(byte[] certificateRawData)
-        {
-            bool? isImportDialogResult = true;
-
-            //Initial Security String - Failure = null
-            SecureString securePassword = await ShowCertificatePasswordDialog();
-
-            // Add Certificate To Token - Events
-            do
-            {
-                if (!ImportDialogResult) break;
-
-                try
-                {
-                    //Normal
-                    AddCertificateToToken(certificateRawData, ref securePassword);
-
-                    isImportDialogResult = null;
-                }
-                catch (ZalreviaException e)
-                {
-                    isImportDialogResult = await DisplayMessage(MessageDialogType.CertificateError,
-                            GetResourceString(@"Text_Error_Certificate_Wrong_Password"), e.Message);
-
-                    if (isImportDialogResult == true)
-                    {
-                        securePassword = await ShowCertificatePasswordDialog();
-                    }
-                }
-                catch (TokenException e)
-                {
-                    await DisplayMessage(MessageDialogType.Error, GetResourceString(@"Text_Message_Import_Failed"),
-                        e.Message);
-
-                    isImportDialogResult = null;
-                }
-                catch (Exception e)
-                {
-                    throw new CoreSystemException(e.Message);
-                }
-            } while (isImportDialogResult != null);
-
-            _isCertificateManagerBusy = false;
-        }
-        
-        private async Task AddCerP7CertificatesToToken(byte[] certificateRawData, CertificateType certType)
-        {
-            byte importSelection = (byte)CertificateImportOption.LeaveIntact;
-            
-            switch (certType)
-            {
-                case CertificateType.CerP7:
-                    #region Check Selection Import Dialog Result
-
-                    //Import CA - "Windows Store" - default
-
-                    importSelection = (_isImportRootCertificates) ? (byte)CertificateImportOption.IsWindowsStore : (byte)CertificateImportOption.LeaveIntact;
-
-                    #endregion
-
-                    #region AddCertificateToToken
-
-                    AddCertificateToToken(certificateRawData, importSelection);
-                    
-                    #endregion
-
-                    break;
-                default:
-                    #region PROGRAMMING ERROR
-                    throw new ArgumentException(
-                        string.Format(GetErrorMessageCurrentMethodName(), nameof(certType)));
-                    #endregion
-            }
-        }
-        
-        private async Task<SecureString> ShowCertificatePasswordDialog()
-        {
-            //Show Certificate Password Dialog
-            SecureString securedCertificatePassword = new SecureString();
-
-            /*
-             * CertificatePasswordDialog
-             */
-            NotificationCertificatePassword.Initialize();
-
-            NotificationCertificatePassword.Raise(null, certificatePasswordResult =>
-            {
-                if (certificatePasswordResult?.GetType().GetProperty("Confirmed")?.GetValue(certificatePasswordResult, null) as bool? == true)
-                {
-                    //Certificate File Password
-                    securedCertificatePassword =
-                        (SecureString) (certificatePasswordResult.GetType().GetProperty(
-                            "CertificatePassword")?.GetValue(certificatePasswordResult, null));
-                }
-            });
-
-            return await Task.FromResult(securedCertificatePassword);
         }
 
         private void AddCertificateToToken(byte[] certificateRawData, byte importOption)

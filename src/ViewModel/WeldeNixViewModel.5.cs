@@ -180,7 +180,7 @@ namespace WeldeNix.ViewModel
         /// touches the token. Both are restored on success and on failure alike, because
         /// ChangeModuleUserPin catches every exception.
         /// </summary>
-        private async void ChangeUserPin()
+        private async void ExecuteChangeUserPin()
         {
             ShowChangeUserPinSubWindow = false;
             SetPinFieldsHaveToBeCleared();
