@@ -282,7 +282,7 @@ namespace WeldeNix.ViewModel
             // at the same time.
             lock (_refreshLock)
             {
-                Application.Current.Dispatcher.Invoke(() => HideErrorMessageBox());
+                Application.Current.Dispatcher.Invoke(() => ErrorMessageDisplay());
 
                 if (IsCertificateProgressRingActive)
                 {
@@ -773,7 +773,7 @@ namespace WeldeNix.ViewModel
                     ? await System.Threading.Tasks.Task.Factory.StartNew(() =>
                                                                          _modules[TokenIndex].getCertificateList(),
                                                                          _tokenSource.Token)
-                    : new ManagedCertificate[0];
+                    : new List<ManagedCertificate>();
             }
             catch (OperationCanceledException)
             {

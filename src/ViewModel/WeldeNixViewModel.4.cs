@@ -269,6 +269,7 @@ namespace WeldeNix.ViewModel
 
         public void ExecuteCancelSaveSettings()
         {
+            GetUserSettings();
             ShowSettingsWindow = false;
         }
 
@@ -338,7 +339,7 @@ namespace WeldeNix.ViewModel
             SetMiddlewareLoggingSwitchRegistry();
 
             //Replace View by Option
-            await ReplaceModuleListView();
+            await RefreshTokenListOnOptionChange();
 
             SetCertificateListSettings();
 
@@ -394,10 +395,12 @@ namespace WeldeNix.ViewModel
         {
             if (_currentShowUserCertificatesOnlyOption == _isShowUserCertificatesOnly) return;
 
+            _currentShowUserCertificatesOnlyOption = _isShowUserCertificatesOnly;
+
             if (Tokens.Count == 0) return;
 
-            if (Tokens[_tokenIndex].Type == ManagedTokenTypes.ManagedTokenTypeMiddleware ||
-                    Tokens[_tokenIndex].Type == ManagedTokenTypes.ManagedTokenTypeUnplugged)
+            if (Tokens[_tokenIndex].Type == ManagedTokenTypes.Valid ||
+                    Tokens[_tokenIndex].Type == ManagedTokenTypes.FipsMode)
             {
                 CertificateInfoMatrix.Clear();
 
@@ -468,7 +471,7 @@ namespace WeldeNix.ViewModel
             #endregion
 
             #region Step 3 - Check If Middleware Logs Directory Exists
-            DirectoryInfo middlewareLogsDirectory = new DirectoryInfo(_middlewareLogsPath);
+            DirectoryInfo middlewareLogsDirectory = new DirectoryInfo(ExpandDirectoryPath(_middlewareLogsPath));
 
             if (!middlewareLogsDirectory.Exists)
             {
@@ -516,7 +519,7 @@ namespace WeldeNix.ViewModel
                 string exportTargetPath = Path.Combine(targetPath, safeArchiveFileName);
 
                 #region Step 6 - Compress To Temporary Zip File
-                ZipFile.CreateFromDirectory(_middlewareLogsPath, zipPath);
+                ZipFile.CreateFromDirectory(middlewareLogsDirectory.FullName, zipPath);
 
                 zipFileInfo.CreationTime = DateTime.Now;
                 #endregion
@@ -844,7 +847,7 @@ namespace WeldeNix.ViewModel
 
             if (openFileDialog.ShowDialog() == true)
             {
-                AddCertificates(openFileDialog.FileName);
+                AddCertAsync(openFileDialog.FileName);
             }
         }
 

@@ -21,7 +21,7 @@ namespace WeldeNix.ViewModel
             {
                 // Loading runs on a worker thread and can be cancelled through _tokenSource.
                 // Exceptions from it reach the handlers below once the task is awaited.
-                await Task.Factory.StartNew(LoadModuleListView, _tokenSource.Token);
+                await Task.Factory.StartNew(RefreshTokenList, _tokenSource.Token);
             }
             catch (ManagedModuleInactiveException)
             {
@@ -260,7 +260,7 @@ namespace WeldeNix.ViewModel
         {
             SetUserSettings();
             // The module list is rebuilt before the certificate list settings are applied to it.
-            await ReplaceModuleListView();
+            await RefreshTokenListOnOptionChange();
             SetCertificateListSettings();
 
             // Startup and middleware registry settings are written only when IsElevated is true.

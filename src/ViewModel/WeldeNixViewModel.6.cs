@@ -71,6 +71,8 @@ namespace WeldeNix.ViewModel
             // RefreshTokenList runs on a pool thread so the UI stays responsive; the returned task
             // completes when the refresh delegate returns.
             await Task.Factory.StartNew(() => RefreshTokenList());
+
+            _currentlySelectedModuleListViewOption = ModuleListViewOption;
         }
 
         #endregion
@@ -252,7 +254,7 @@ namespace WeldeNix.ViewModel
         /// <param name="title">The title of the message box</param>
         public async Task<int> ShowErrorMessageBox(string title)
         {
-            HideErrorMessageBox();
+            ErrorMessageDisplay();
 
             string message;
             // The message is read and cleared under one lock, so a message set concurrently is

@@ -175,6 +175,7 @@ namespace WeldeNix.ViewModel
                 _tokens[_tokenIndex].CertificateInfoListOnToken.Clear();
             }
             await LoadCertificatesFromModule();
+            DisplayCertificateList();
             FinalizeLoadCertificateOperation();
         }
     }

@@ -586,6 +586,8 @@ namespace WeldeNix.ViewModel
             _isNewUserPinContentReset = true;
             _isVerifyNewUserPinContentReset = true;
             InitializeResources();
+            _currentlySelectedModuleListViewOption = Settings.Default.ModuleListViewOption;
+            _currentShowUserCertificatesOnlyOption = Settings.Default.IsShowUserCertificatesOnly;
             _currentCulture = GetCultureFromSettings();
             SetApplicationCulture();
             SetLanguageToEnglishCommand = new DelegateCommand(ExecuteSetLanguageToEnglish);
@@ -601,6 +603,8 @@ namespace WeldeNix.ViewModel
             InitializeTaskBarProperties();
             _poller = new PcscPoller();
 
+            ChangeLoginStateCommand = new DelegateCommand(ChangeLoginState);
+
             RefreshCertificateCommand = new DelegateCommand(ExecuteRefreshCertificates);
             // CanExecute is re-evaluated whenever IsTokenAuthenticated raises a change.
             AddCertificateCommand = new DelegateCommand(ExecuteAddCertificates, CanExecuteAddCertificates)
@@ -611,7 +615,7 @@ namespace WeldeNix.ViewModel
             DeleteCertificateCommand = new DelegateCommand(ExecuteDeleteCertificate, CanExecuteDeleteCertificate)
                 .ObservesProperty(() => IsTokenAuthenticated);
 
-            RenameTokenLabelCommand = new DelegateCommand(ExecuteRenameTokenLabel, CanExecuteRenameTokenLabel)
+            RenameTokenLabelCommand = new DelegateCommand(RenameTokenLabelAsync, CanExecuteRenameTokenLabel)
                 .ObservesProperty(() => NewTokenLabel);
 
             CancelRenameTokenLabelCommand = new DelegateCommand(ExecuteCancelRenameTokenLabel);
@@ -781,12 +785,13 @@ namespace WeldeNix.ViewModel
         /// </summary>
         public void SelectedTokenChanged(Token selectedToken)
         {
+            tokenSelectionHistory.Add(selectedToken);
             DisableButtons();
             // Only these two token types get a certificate list. Any other type clears the list
             // and shows an error. The error differs depending on whether the token is physically
             // present.
-            if (selectedToken.Type == ManagedTokenTypes.AcsZalreviaToken ||
-                selectedToken.Type == ManagedTokenTypes.AcsZalreviaVirtualReader)
+            if (selectedToken.Type == ManagedTokenTypes.Valid ||
+                selectedToken.Type == ManagedTokenTypes.FipsMode)
             {
                 ResetSelectedCertificates();
                 HideErrorMessage();
@@ -860,8 +865,8 @@ namespace WeldeNix.ViewModel
         private void UpdateRefreshButtonProperties(int tokenIndex)
         {
             if (tokenIndex == -1 ||
-                (Tokens[tokenIndex].Type != ManagedTokenTypes.AcsZalreviaToken &&
-                 Tokens[tokenIndex].Type != ManagedTokenTypes.AcsZalreviaVirtualReader))
+                (Tokens[tokenIndex].Type != ManagedTokenTypes.Valid &&
+                 Tokens[tokenIndex].Type != ManagedTokenTypes.FipsMode))
             {
                 RefreshButtonOpacity = 0.3;
                 IsRefreshButtonEnabled = false;
