@@ -585,6 +585,7 @@ namespace WeldeNix.ViewModel
             _isCurrentUserPinContentReset = true;
             _isNewUserPinContentReset = true;
             _isVerifyNewUserPinContentReset = true;
+            _isLoggingPathEnabled = _isMiddlewareLogging && _isElevated;
             InitializeResources();
             _currentlySelectedModuleListViewOption = Settings.Default.ModuleListViewOption;
             _currentShowUserCertificatesOnlyOption = Settings.Default.IsShowUserCertificatesOnly;

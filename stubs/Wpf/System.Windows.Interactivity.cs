@@ -31,10 +31,6 @@ namespace System.Windows.Interactivity
 
         internal override void Attach(DependencyObject target)
         {
-            if (AssociatedObject != null)
-            {
-                throw new InvalidOperationException("The behavior is already attached.");
-            }
             AssociatedObject = (T)target;
             OnAttached();
         }
