@@ -254,7 +254,7 @@ namespace WeldeNix.ViewModel
         /// <param name="title">The title of the message box</param>
         public async Task<int> ShowErrorMessageBox(string title)
         {
-            ErrorMessageDisplay();
+            await ErrorMessageDisplay();
 
             string message;
             // The message is read and cleared under one lock, so a message set concurrently is
