@@ -21,8 +21,8 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
     /// <summary>
     /// A notification-area icon that is shown while the element's Visibility is Visible. A right
-    /// click opens the element's ContextMenu at the mouse; a double click raises
-    /// TrayMouseDoubleClick and runs DoubleClickCommand.
+    /// click opens the element's ContextMenu at the mouse; a double click
+    /// runs DoubleClickCommand.
     /// </summary>
     public class TaskbarIcon : FrameworkElement, IDisposable
     {
@@ -88,8 +88,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
             set { SetValue(DoubleClickCommandProperty, value); }
         }
 
-        public event RoutedEventHandler TrayMouseDoubleClick;
-
         /// <summary>
         /// Shows a balloon from the tray icon. Windows Forms cannot draw a custom balloon image
         /// or a large icon, so a given custom icon means a balloon without a standard icon.
@@ -146,7 +144,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         private void OnTrayDoubleClick()
         {
-            TrayMouseDoubleClick?.Invoke(this, new RoutedEventArgs());
             var command = DoubleClickCommand;
             if (command != null && command.CanExecute(null))
             {
