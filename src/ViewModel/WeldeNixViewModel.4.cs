@@ -314,9 +314,13 @@ namespace WeldeNix.ViewModel
                                 IsImportRootCertificates.ToString()
                             } {_moduleListViewOption.ToString()}";
 
-                    Process.Start(processInfo);
+                    Process elevatedCopy = Process.Start(processInfo);
 
                     ShowSettingsWindow = false;
+
+                    // Once the elevated copy has saved the settings, this window applies them too.
+                    await Task.Run(() => elevatedCopy.WaitForExit());
+                    ApplySettings();
                 }
                 catch (Exception exception)
                 {
