@@ -780,7 +780,7 @@ namespace WeldeNix.ViewModel
                 // After a cancelled load, the selection falls back to the most recent token in the
                 // history that is still listed. If no such token exists, the list is emptied so
                 // that no later index points past its end.
-                while (Tokens.Count > 0 && !tokenSelectionHistory.Contains(Tokens[TokenIndex]))
+                while (tokenSelectionHistory.Count > 0 && !Tokens.Contains(tokenSelectionHistory[tokenSelectionHistory.Count - 1]))
                     tokenSelectionHistory.RemoveAt(tokenSelectionHistory.Count - 1); // Prevent an out of bounds error
                 if (tokenSelectionHistory.Count > 0 && Tokens.Contains(tokenSelectionHistory[tokenSelectionHistory.Count - 1]))
                     TokenIndex = Tokens.IndexOf(tokenSelectionHistory[tokenSelectionHistory.Count - 1]);
