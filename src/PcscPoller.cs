@@ -6,7 +6,7 @@ namespace WeldeNix
 {
     /// <summary>
     /// Watches the smart card readers on a background thread and raises StatusChangeEventHandler,
-    /// on that thread, when a card or a reader comes or goes.
+    /// never on the caller's thread, when a card or a reader comes or goes.
     /// </summary>
     public class PcscPoller
     {
@@ -46,7 +46,7 @@ namespace WeldeNix
         }
 
         /// <summary>
-        /// Raises the event once if a change came while paused.
+        /// Raises the event once, on a pool thread, if a change came while paused.
         /// </summary>
         public void Resume()
         {
@@ -58,7 +58,7 @@ namespace WeldeNix
                 _isChangePending = false;
             }
             if (raise)
-                StatusChangeEventHandler?.Invoke();
+                ThreadPool.QueueUserWorkItem(state => StatusChangeEventHandler?.Invoke());
         }
 
         private void NotifyChange()
@@ -163,14 +163,18 @@ namespace WeldeNix
         }
 
         /// <summary>
-        /// Returns true if any state had the CHANGED bit.
+        /// Returns true if a card came or went in a reader, or if the PnP reader, which is last, had
+        /// the CHANGED bit. A card only taken into use or released changes nothing.
         /// </summary>
         private static bool CopyEventStates(PcscProvider.SCARD_READERSTATE[] states)
         {
+            const int presence = PcscProvider.SCARD_STATE_PRESENT | PcscProvider.SCARD_STATE_EMPTY;
             bool changed = false;
             for (int i = 0; i < states.Length; i++)
             {
-                if ((states[i].dwEventState & PcscProvider.SCARD_STATE_CHANGED) != 0)
+                if (i < states.Length - 1
+                        ? ((states[i].dwEventState ^ states[i].dwCurrentState) & presence) != 0
+                        : (states[i].dwEventState & PcscProvider.SCARD_STATE_CHANGED) != 0)
                     changed = true;
                 states[i].dwCurrentState = states[i].dwEventState;
             }

@@ -19,6 +19,16 @@ namespace WeldeNix
         public const int SCARD_STATE_CHANGED = 0x2;
 
         /// <summary>
+        /// No card is in the reader.
+        /// </summary>
+        public const int SCARD_STATE_EMPTY = 0x10;
+
+        /// <summary>
+        /// A card is in the reader.
+        /// </summary>
+        public const int SCARD_STATE_PRESENT = 0x20;
+
+        /// <summary>
         /// Pseudo reader whose state changes when a reader is added or removed.
         /// </summary>
         public const string PnpNotificationReader = @"\\?PnP?\Notification";

@@ -776,7 +776,9 @@ namespace WeldeNix.ViewModel
 
         private void ShowMessage()
         {
-            RefreshTokenList();
+            // Load reports a failed refresh in a message box, so it runs on the UI thread; the
+            // refresh itself runs on a pool thread, and the poller waits for both.
+            Application.Current.Dispatcher.Invoke(Load).Wait();
         }
 
         /// <summary>
