@@ -486,11 +486,12 @@ namespace WeldeNix.ViewModel
         }
 
         /// <summary>
-        /// The window comes back from the tray first, so that the exit prompt can be seen.
+        /// The window comes back from the tray or the taskbar first, so that the exit prompt can be
+        /// seen; an open window keeps its state.
         /// </summary>
         private void ExecuteExitFromSystemTray()
         {
-            ExecuteRestoreMainWindow();
+            if (CurrentWindowState == WindowState.Minimized) ExecuteRestoreMainWindow();
             OnWindowClosing();
         }
 
