@@ -815,7 +815,7 @@ namespace WeldeNix.ViewModel
         {
             // When no login dialog exists, there is nothing to cancel.
             if (_pinDialog == null) return;
-            _tokenToLogin = _tokens.FirstOrDefault(x => x.Id == _tokenToLogin.Id);
+            _tokenToLogin = _tokens.FirstOrDefault(x => x.Id == _tokenToLogin?.Id);
             // The dialog is cancelled only when the token being logged into is no longer listed.
             if (_tokenToLogin != null) return;
             _pinDialog.Cancel();

@@ -367,7 +367,7 @@ namespace WeldeNix.ViewModel
                     // undo the user's partial selection.
                     if (_isSelectCertItemBusy == false)
                     {
-                        foreach (var item in _certificateInfoList)
+                        foreach (var item in CertificateInfoList)
                         {
                             item.IsCertificateSelected = value;
                         }
