@@ -68,9 +68,9 @@ namespace WeldeNix.ViewModel
             if (_currentlySelectedModuleListViewOption == ModuleListViewOption)
                 return;
 
-            // RefreshTokenList runs on a pool thread so the UI stays responsive; the returned task
-            // completes when the refresh delegate returns.
-            await Task.Factory.StartNew(() => RefreshTokenList());
+            // Load runs RefreshTokenList on a pool thread so the UI stays responsive, and shows a
+            // failed refresh rather than letting it escape the save.
+            await Load();
 
             _currentlySelectedModuleListViewOption = ModuleListViewOption;
         }
