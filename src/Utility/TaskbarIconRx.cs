@@ -41,7 +41,7 @@ namespace WeldeNix.Utility
 
         protected void OnNextNotification(TaskbarIconRxBalloonNotification notification)
         {
-            ShowBalloonTip(notification.BalloonTitle, notification.Message, Icon, true);
+            ShowBalloonTip(notification.BalloonTitle, notification.Message, notification.Icon);
         }
 
         public static void BallonTipNotifierChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -89,18 +89,17 @@ namespace Hardcodet.Wpf.TaskbarNotification
         }
 
         /// <summary>
-        /// Shows a balloon from the tray icon. Windows Forms cannot draw a custom balloon image
-        /// or a large icon, so a given custom icon means a balloon without a standard icon.
+        /// Shows a balloon from the tray icon with the given standard symbol.
         /// </summary>
-        public void ShowBalloonTip(string title, string message, System.Drawing.Icon customIcon, bool largeIcon = false)
+        public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
             if (_disposed)
             {
                 return;
             }
-            var tipIcon = customIcon != null ? Forms.ToolTipIcon.None : Forms.ToolTipIcon.Info;
+            // BalloonIcon lists the same symbols as ToolTipIcon, in the same order.
             // NotifyIcon refuses an empty balloon text.
-            _notifyIcon.ShowBalloonTip(5000, title ?? string.Empty, string.IsNullOrEmpty(message) ? " " : message, tipIcon);
+            _notifyIcon.ShowBalloonTip(5000, title ?? string.Empty, string.IsNullOrEmpty(message) ? " " : message, (Forms.ToolTipIcon)symbol);
         }
 
         /// <summary>
