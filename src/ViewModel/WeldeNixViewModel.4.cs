@@ -310,7 +310,7 @@ namespace WeldeNix.ViewModel
                                 IsMinimizingToSystemTray.ToString()
                             } {IsNotifyingOnExit.ToString()} {IsAskingToChangeDefaultPin.ToString()} {
                                 IsMiddlewareLogging.ToString()
-                            } {_middlewareLogsPath} {IsShowUserCertificatesOnly.ToString()} {
+                            } ""{Regex.Replace(_middlewareLogsPath, @"\\+$", "$0$0")}"" {IsShowUserCertificatesOnly.ToString()} {
                                 IsImportRootCertificates.ToString()
                             } {_moduleListViewOption.ToString()}";
 

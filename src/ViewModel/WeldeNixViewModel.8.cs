@@ -352,8 +352,7 @@ namespace WeldeNix.ViewModel
 
         /// <summary>
         /// Applies the settings that ExecuteSaveSettings hands to the elevated copy of the program:
-        /// "isSaveSettings", then the values in their order. The logs path may hold spaces, so it is
-        /// all that stands between the fifth value and the last three.
+        /// "isSaveSettings", then the values in their order. The logs path comes quoted, as one value.
         /// </summary>
         public void ApplySettings(string[] arguments)
         {
@@ -362,10 +361,10 @@ namespace WeldeNix.ViewModel
             IsNotifyingOnExit = bool.Parse(arguments[3]);
             IsAskingToChangeDefaultPin = bool.Parse(arguments[4]);
             IsMiddlewareLogging = bool.Parse(arguments[5]);
-            MiddlewareLogsPath = string.Join(" ", arguments.Skip(6).Take(arguments.Length - 9));
-            IsShowUserCertificatesOnly = bool.Parse(arguments[arguments.Length - 3]);
-            IsImportRootCertificates = bool.Parse(arguments[arguments.Length - 2]);
-            ModuleListViewOption = int.Parse(arguments[arguments.Length - 1]);
+            MiddlewareLogsPath = arguments[6];
+            IsShowUserCertificatesOnly = bool.Parse(arguments[7]);
+            IsImportRootCertificates = bool.Parse(arguments[8]);
+            ModuleListViewOption = int.Parse(arguments[9]);
 
             // The elevated copy lists no tokens, so it has no list to refresh for the view option.
             _currentlySelectedModuleListViewOption = ModuleListViewOption;
