@@ -424,7 +424,7 @@ namespace WeldeNix.ViewModel
 
         public void ExecuteBrowseFolder()
         {
-            string fullPath = Path.GetFullPath(ExpandDirectoryPath(_middlewareLogsPath));
+            string fullPath = IsValidDirectoryPath(_middlewareLogsPath) ? Path.GetFullPath(ExpandDirectoryPath(_middlewareLogsPath)) : string.Empty;
 
             CommonOpenFileDialog folderBrowserDialog = new CommonOpenFileDialog
             {
@@ -447,7 +447,7 @@ namespace WeldeNix.ViewModel
         {
             #region Step 1 - FolderBrowserDialog
 
-            string fullPath = Path.GetFullPath(ExpandDirectoryPath(_middlewareLogsPath));
+            string fullPath = IsValidDirectoryPath(_middlewareLogsPath) ? Path.GetFullPath(ExpandDirectoryPath(_middlewareLogsPath)) : string.Empty;
 
             CommonOpenFileDialog folderBrowserDialog = new CommonOpenFileDialog
             {
@@ -475,9 +475,9 @@ namespace WeldeNix.ViewModel
             #endregion
 
             #region Step 3 - Check If Middleware Logs Directory Exists
-            DirectoryInfo middlewareLogsDirectory = new DirectoryInfo(ExpandDirectoryPath(_middlewareLogsPath));
+            DirectoryInfo middlewareLogsDirectory = fullPath == string.Empty ? null : new DirectoryInfo(ExpandDirectoryPath(_middlewareLogsPath));
 
-            if (!middlewareLogsDirectory.Exists)
+            if (middlewareLogsDirectory == null || !middlewareLogsDirectory.Exists)
             {
                 await DisplayMessage(MessageDialogType.Error, GetResourceString(@"Text_Error_No_Logs_Directory_Exists"), GetResourceString(@"Text_WeldeNixViewModel_Missing_Log_Directory"));
 
