@@ -771,7 +771,9 @@ namespace WeldeNix.ViewModel
                 {
                     string concatenatedOldLabel = selectedToken.Label;
 
-                    string concatenatedNewLabel = _newTokenLabel + concatenatedOldLabel.Substring(concatenatedOldLabel.IndexOf(" - ", StringComparison.Ordinal), concatenatedOldLabel.Length - concatenatedOldLabel.IndexOf(" - ", StringComparison.Ordinal));
+                    int separatorIndex = concatenatedOldLabel.LastIndexOf(" - ", StringComparison.Ordinal);
+
+                    string concatenatedNewLabel = _newTokenLabel + (separatorIndex < 0 ? string.Empty : concatenatedOldLabel.Substring(separatorIndex));
 
                     selectedToken.Label = concatenatedNewLabel;
                 }
