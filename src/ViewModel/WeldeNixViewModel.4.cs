@@ -367,6 +367,7 @@ namespace WeldeNix.ViewModel
             Process taskSchedulerCreate = CreateTaskSchedulerInstance(taskCreationArguments);
 
             taskSchedulerCreate.Start();
+            taskSchedulerCreate.Dispose();
         }
 
         private void DeleteStartupTask()
@@ -376,6 +377,7 @@ namespace WeldeNix.ViewModel
             Process taskSchedulerDelete = CreateTaskSchedulerInstance(taskCreationArguments);
 
             taskSchedulerDelete.Start();
+            taskSchedulerDelete.Dispose();
         }
 
         private static Process CreateTaskSchedulerInstance(string arguments)
@@ -583,6 +585,9 @@ namespace WeldeNix.ViewModel
                     editKey.SetValue(ApplicationName, string.Empty, RegistryValueKind.String);
                 }
             }
+
+            editKey?.Close();
+            _startupKey.Close();
             #endregion
         }
 
@@ -627,6 +632,9 @@ namespace WeldeNix.ViewModel
             editKey?.SetValue("KSPLOG", loggingMode, RegistryValueKind.String);
 
             editKey?.SetValue("PKCLOG", loggingMode, RegistryValueKind.String);
+
+            editKey?.Close();
+            _startupKey.Close();
         }
 
         private void SetArchitectureMiddlewareRegistry(RegistryView regView, string architecture)
@@ -642,6 +650,9 @@ namespace WeldeNix.ViewModel
             editKey?.SetValue("KSPDIR", $@"{expandedLogsPath}\CNG_{architecture}.LOG", RegistryValueKind.String);
 
             editKey?.SetValue("PKCDIR", $@"{expandedLogsPath}\PKCS_{architecture}.LOG", RegistryValueKind.String);
+
+            editKey?.Close();
+            _middlewareLogKey.Close();
         }
 
         private bool IsValidDirectoryPath(string directory)
