@@ -477,7 +477,7 @@ namespace WeldeNix.ViewModel
             #endregion
 
             #region Step 3 - Check If Middleware Logs Directory Exists
-            DirectoryInfo middlewareLogsDirectory = fullPath == string.Empty ? null : new DirectoryInfo(ExpandDirectoryPath(_middlewareLogsPath));
+            DirectoryInfo middlewareLogsDirectory = fullPath == string.Empty ? null : new DirectoryInfo(fullPath);
 
             if (middlewareLogsDirectory == null || !middlewareLogsDirectory.Exists)
             {
