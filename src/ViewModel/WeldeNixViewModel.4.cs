@@ -320,6 +320,7 @@ namespace WeldeNix.ViewModel
 
                     // Once the elevated copy has saved the settings, this window applies them too.
                     await Task.Run(() => elevatedCopy.WaitForExit());
+                    elevatedCopy.Dispose();
                     ApplySettings();
                 }
                 catch (Exception exception)
