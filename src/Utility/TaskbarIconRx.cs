@@ -25,16 +25,16 @@ namespace WeldeNix.Utility
     {
         /// <summary>
         /// Registered under the name "BalloonTipNotifier", so XAML binds by that name, and every
-        /// change goes through BallonTipNotifierChanged.
+        /// change goes through BalloonTipNotifierChanged.
         /// </summary>
-        public static readonly DependencyProperty BallonTipNotifierProperty = DependencyProperty.Register(
+        public static readonly DependencyProperty BalloonTipNotifierProperty = DependencyProperty.Register(
             "BalloonTipNotifier", typeof(IObservable<TaskbarIconRxBalloonNotification>), typeof(TaskbarIconRx),
-            new PropertyMetadata(null, BallonTipNotifierChanged));
+            new PropertyMetadata(null, BalloonTipNotifierChanged));
 
         public IObservable<TaskbarIconRxBalloonNotification> BalloonTipNotifier
         {
-            get { return (IObservable<TaskbarIconRxBalloonNotification>) GetValue(BallonTipNotifierProperty); }
-            set { SetValue(BallonTipNotifierProperty, value); }
+            get { return (IObservable<TaskbarIconRxBalloonNotification>) GetValue(BalloonTipNotifierProperty); }
+            set { SetValue(BalloonTipNotifierProperty, value); }
         }
 
         IDisposable _subscription;
@@ -44,7 +44,7 @@ namespace WeldeNix.Utility
             ShowBalloonTip(notification.BalloonTitle, notification.Message, notification.Icon);
         }
 
-        public static void BallonTipNotifierChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        public static void BalloonTipNotifierChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var sender = d as TaskbarIconRx;
 

@@ -12,9 +12,9 @@ namespace WeldeNix.ViewModel
         /// Invoke then throws. This member hides object.GetType() only for calls with a string
         /// argument.
         /// </summary>
-        public WeldeNixViewModel.CertificateType GetType(string filePath)
+        public WeldeNixViewModel.CertificateType GetType(string extension)
         {
-            MethodInfo method = this.GetType().GetMethod(filePath, BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo method = this.GetType().GetMethod(extension, BindingFlags.Instance | BindingFlags.NonPublic);
             WeldeNixViewModel.CertificateType m = (WeldeNixViewModel.CertificateType)method.Invoke(this, new object[] { });
             return m;
         }

@@ -27,12 +27,12 @@ namespace WeldeNix.ViewModel
             {
                 // Log files are copied into a _temp subfolder so that only *.LOG files end up in
                 // the archive and the originals stay in place.
-                var diTemp = Directory.CreateDirectory($"{middlewareLogsDirectory.FullName}\\_temp");
+                var tempDirectory = Directory.CreateDirectory($"{middlewareLogsDirectory.FullName}\\_temp");
 
                 var logFileInfos = middlewareLogsDirectory.GetFiles("*.LOG");
                 foreach (var logFileInfo in logFileInfos)
                 {
-                    File.Copy(logFileInfo.FullName, Path.Combine(diTemp.FullName, logFileInfo.Name), true);
+                    File.Copy(logFileInfo.FullName, Path.Combine(tempDirectory.FullName, logFileInfo.Name), true);
                 }
 
                 // CreateFromDirectory throws when the target file already exists, so an older
@@ -40,10 +40,10 @@ namespace WeldeNix.ViewModel
                 if (File.Exists(targetPath))
                     File.Delete(targetPath);
 
-                System.IO.Compression.ZipFile.CreateFromDirectory(diTemp.FullName, targetPath);
+                System.IO.Compression.ZipFile.CreateFromDirectory(tempDirectory.FullName, targetPath);
                 // The temp folder is deleted only on success; after an exception it remains and
                 // the next run reuses it, overwriting copies of the same name.
-                diTemp.Delete(true);
+                tempDirectory.Delete(true);
             }
             catch (Exception ex)
             {
@@ -97,11 +97,11 @@ namespace WeldeNix.ViewModel
 
                 // With a list view option other than 0 the entry shows the reader name and, on the
                 // next line indented by three spaces, the label, e.g. "Reader 1\n   MyToken".
-                var sharedTokenNameSpace = Tokens[TokenIndex].ReaderName + Environment.NewLine + "   " + NewTokenLabel;
+                var readerAndLabel = Tokens[TokenIndex].ReaderName + Environment.NewLine + "   " + NewTokenLabel;
 
                 Tokens[TokenIndex].DisplayName = (ModuleListViewOption == 0
                     ? NewTokenLabel
-                    : sharedTokenNameSpace) + GetFipsModeDisplayName(Tokens[TokenIndex]);
+                    : readerAndLabel) + GetFipsModeDisplayName(Tokens[TokenIndex]);
             }
             catch (ManagedModuleNotLoggedInException)
             {
@@ -254,7 +254,7 @@ namespace WeldeNix.ViewModel
         /// <param name="title">The title of the message box</param>
         public async Task<int> ShowErrorMessageBox(string title)
         {
-            await ErrorMessageDisplay();
+            await HideErrorMessageBox();
 
             string message;
             // The message is read and cleared under one lock, so a message set concurrently is

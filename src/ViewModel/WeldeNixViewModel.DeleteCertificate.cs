@@ -67,7 +67,7 @@ namespace WeldeNix.ViewModel
         /// Hides the MessageDialog currently shown on the main window, if there is one. The
         /// returned 0 carries no meaning beyond letting callers await completion.
         /// </summary>
-        private async Task<int> ErrorMessageDisplay()
+        private async Task<int> HideErrorMessageBox()
         {
             var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
 

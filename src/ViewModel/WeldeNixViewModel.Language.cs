@@ -221,7 +221,7 @@ namespace WeldeNix.ViewModel
                 token.CertificateInfoListOnToken = certificateInfoCollection.CertificateInfoList;
 
                 var certificateInfoList = new ObservableCollection<CertificateInfo>();
-                certificateInfoList.CollectionChanged += CerificateInfoListChanged;
+                certificateInfoList.CollectionChanged += CertificateInfoListChanged;
                 CertificateInfoList = certificateInfoList;
                 foreach (var certificateInfo in certificateInfoCollection.CertificateInfoList
                     .Where(x => !IsShowUserCertificatesOnly || !IsCaCertificate(x.Certificate)))

@@ -373,9 +373,9 @@ namespace WeldeNix.ViewModel
 
         private void DeleteStartupTask()
         {
-            string taskCreationArguments = $"/delete /tn {TaskName} /f";
+            string taskDeletionArguments = $"/delete /tn {TaskName} /f";
 
-            Process taskSchedulerDelete = CreateTaskSchedulerInstance(taskCreationArguments);
+            Process taskSchedulerDelete = CreateTaskSchedulerInstance(taskDeletionArguments);
 
             taskSchedulerDelete.Start();
             taskSchedulerDelete.Dispose();
@@ -568,9 +568,9 @@ namespace WeldeNix.ViewModel
             //Get Application executable path
             string executablePath = Assembly.GetEntryAssembly().Location;
 
-            RegistryKey _startupKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView);
+            RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView);
 
-            RegistryKey editKey = _startupKey.OpenSubKey(StartUpSettingsRegistryPath, true);
+            RegistryKey editKey = baseKey.OpenSubKey(StartUpSettingsRegistryPath, true);
 
             // Programmatically setting registry entries
             // Create registry entry for "LaunchOnStartUp" option
@@ -588,7 +588,7 @@ namespace WeldeNix.ViewModel
             }
 
             editKey?.Close();
-            _startupKey.Close();
+            baseKey.Close();
             #endregion
         }
 
@@ -624,9 +624,9 @@ namespace WeldeNix.ViewModel
         {
             string loggingMode = Settings.Default.IsMiddlewareLogging ? MiddlewareLogsOn : MiddlewareLogsOff;
 
-            RegistryKey _startupKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView);
+            RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView);
 
-            RegistryKey editKey = _startupKey.OpenSubKey(ZalreviaPkiRegistryKey, true);
+            RegistryKey editKey = baseKey.OpenSubKey(ZalreviaPkiRegistryKey, true);
 
             editKey?.SetValue("CSPLOG", loggingMode, RegistryValueKind.String);
 
@@ -635,16 +635,16 @@ namespace WeldeNix.ViewModel
             editKey?.SetValue("PKCLOG", loggingMode, RegistryValueKind.String);
 
             editKey?.Close();
-            _startupKey.Close();
+            baseKey.Close();
         }
 
         private void SetArchitectureMiddlewareRegistry(RegistryView regView, string architecture)
         {
             string expandedLogsPath = ExpandDirectoryPath(_middlewareLogsPath);
 
-            RegistryKey _middlewareLogKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView);
+            RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView);
 
-            RegistryKey editKey = _middlewareLogKey.OpenSubKey(ZalreviaPkiRegistryKey, true);
+            RegistryKey editKey = baseKey.OpenSubKey(ZalreviaPkiRegistryKey, true);
 
             editKey?.SetValue("CSPDIR", $@"{expandedLogsPath}\CSP_{architecture}.LOG", RegistryValueKind.String);
 
@@ -653,7 +653,7 @@ namespace WeldeNix.ViewModel
             editKey?.SetValue("PKCDIR", $@"{expandedLogsPath}\PKCS_{architecture}.LOG", RegistryValueKind.String);
 
             editKey?.Close();
-            _middlewareLogKey.Close();
+            baseKey.Close();
         }
 
         private bool IsValidDirectoryPath(string directory)

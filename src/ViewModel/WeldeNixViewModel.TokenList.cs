@@ -282,7 +282,7 @@ namespace WeldeNix.ViewModel
             // at the same time.
             lock (_refreshLock)
             {
-                Application.Current.Dispatcher.Invoke(() => ErrorMessageDisplay());
+                Application.Current.Dispatcher.Invoke(() => HideErrorMessageBox());
 
                 if (IsCertificateProgressRingActive)
                 {

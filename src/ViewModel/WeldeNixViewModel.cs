@@ -161,7 +161,7 @@ namespace WeldeNix.ViewModel
         private Visibility _loadingVisibility;
         private bool _showRenameTokenLabel;
         private WindowState _currentWindowState;
-        private double _addbuttonOpacity;
+        private double _addButtonOpacity;
         private double _deleteButtonOpacity;
         private double _refreshButtonOpacity;
         private bool _isRefreshButtonEnabled;
@@ -505,10 +505,10 @@ namespace WeldeNix.ViewModel
 
         public double AddButtonOpacity
         {
-            get { return _addbuttonOpacity; }
+            get { return _addButtonOpacity; }
             set
             {
-                SetProperty(ref _addbuttonOpacity, value, "AddButtonOpacity");
+                SetProperty(ref _addButtonOpacity, value, "AddButtonOpacity");
             }
         }
 
@@ -575,7 +575,7 @@ namespace WeldeNix.ViewModel
             _isLanguageEnabled = true;
             _certificateProgressRingTextVisibility = Visibility.Hidden;
             _loadingVisibility = Visibility.Hidden;
-            _addbuttonOpacity = 0.3;
+            _addButtonOpacity = 0.3;
             _deleteButtonOpacity = 0.3;
             _refreshButtonOpacity = 0.3;
             _authenticationService = new TokenAuthenticationService();
@@ -660,7 +660,7 @@ namespace WeldeNix.ViewModel
         {
             // The handler is attached before polling starts, so the first reader status change
             // already refreshes the token list.
-            _poller.StatusChangeEventHandler += ShowMessage;
+            _poller.StatusChangeEventHandler += OnReaderStatusChanged;
             _poller.Poll();
         }
 
@@ -713,7 +713,7 @@ namespace WeldeNix.ViewModel
         /// Item handlers are attached to added certificates and detached from removed ones, so
         /// discarded items stop reporting selection changes.
         /// </summary>
-        private void CerificateInfoListChanged(object sender, NotifyCollectionChangedEventArgs e)
+        private void CertificateInfoListChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (e.NewItems != null)
             {
@@ -774,7 +774,7 @@ namespace WeldeNix.ViewModel
 
         #region Token functions
 
-        private void ShowMessage()
+        private void OnReaderStatusChanged()
         {
             // Load reports a failed refresh in a message box, so it runs on the UI thread; the
             // refresh itself runs on a pool thread, and the poller waits for both.
