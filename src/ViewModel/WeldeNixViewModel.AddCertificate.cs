@@ -99,7 +99,7 @@ namespace WeldeNix.ViewModel
                 // next line indented by three spaces, the label, e.g. "Reader 1\n   MyToken".
                 var readerAndLabel = Tokens[TokenIndex].ReaderName + Environment.NewLine + "   " + NewTokenLabel;
 
-                Tokens[TokenIndex].DisplayName = (ModuleListViewOption == 0
+                Tokens[TokenIndex].DisplayName = (ModuleListViewOption == DisplayTokenLabelOption
                     ? NewTokenLabel
                     : readerAndLabel) + GetFipsModeDisplayName(Tokens[TokenIndex]);
             }

@@ -33,7 +33,7 @@ namespace WeldeNix.ViewModel
             _tokenToChangeUserPin = Tokens[TokenIndex];
 
             // FIPS-mode tokens cap the new PIN at 8 characters.
-            MaxPinLength = ManagedTokenTypes.FipsMode == _tokenToChangeUserPin.Type ? 8 : DefaultMaxPinLength;
+            MaxPinLength = ManagedTokenTypes.FipsMode == _tokenToChangeUserPin.Type ? RequiredFipsPinLength : DefaultMaxPinLength;
 
             ShowChangeUserPinSubWindow = true;
             SetPinFieldsAreAlreadyCleared();
@@ -50,7 +50,7 @@ namespace WeldeNix.ViewModel
         /// </summary>
         private bool CanExecuteChangeUserPin()
         {
-            var isPinFieldsFilled = _authenticationService.GetLength(_currentUserPin) >= 1;
+            var isPinFieldsFilled = _authenticationService.GetLength(_currentUserPin) >= MinimumCurrentPinLength;
             var isTokenAuthenticated = IsTokenAuthenticated;
             if (isTokenAuthenticated && isPinFieldsFilled)
             {
@@ -59,8 +59,8 @@ namespace WeldeNix.ViewModel
                 // A new PIN must be exactly 8 characters on FIPS tokens, and at least 4 characters
                 // otherwise.
                 var isUserPinVerified = isFips
-                                            ? _authenticationService.GetLength(_confirmNewUserPin) == 8
-                                            : _authenticationService.GetLength(_confirmNewUserPin) >= 4;
+                                            ? _authenticationService.GetLength(_confirmNewUserPin) == RequiredFipsPinLength
+                                            : _authenticationService.GetLength(_confirmNewUserPin) >= MinimumNonFipsPinLength;
                 if (isUserPinVerified)
                 {
                     // The confirmation is accepted only while the status text equals the localized

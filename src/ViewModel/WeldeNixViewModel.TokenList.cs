@@ -172,7 +172,7 @@ namespace WeldeNix.ViewModel
             var full = token.ReaderName + Environment.NewLine + "   " + name;
             // ModuleListViewOption 0 shows only the token name. Any other value prefixes the
             // reader name on its own line. For example, "Reader A\n   MyCard [FIPS Mode]".
-            token.DisplayName = (0 == ModuleListViewOption ? name : full) + GetFipsModeDisplayName(token);
+            token.DisplayName = (DisplayTokenLabelOption == ModuleListViewOption ? name : full) + GetFipsModeDisplayName(token);
             // Label is overwritten with the display name. For unusable tokens that is a localized
             // type text or a "no card" text, not the card's own label.
             token.Label = name;
@@ -346,7 +346,7 @@ namespace WeldeNix.ViewModel
             {
                 // ModuleListViewOption 0 lists only active modules. Any other value lists all
                 // modules, including empty readers.
-                _modules = (0 == ModuleListViewOption) ? _moduleManager.listActiveModules() : _moduleManager.listAllModules();
+                _modules = (DisplayTokenLabelOption == ModuleListViewOption) ? _moduleManager.listActiveModules() : _moduleManager.listAllModules();
                     // Updates list of modules and tokens.
             }
             catch (ManagedModuleInactiveException)
