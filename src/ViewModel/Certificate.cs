@@ -15,8 +15,7 @@ namespace WeldeNix.ViewModel
         public WeldeNixViewModel.CertificateType GetType(string extension)
         {
             MethodInfo method = this.GetType().GetMethod(extension, BindingFlags.Instance | BindingFlags.NonPublic);
-            WeldeNixViewModel.CertificateType m = (WeldeNixViewModel.CertificateType)method.Invoke(this, new object[] { });
-            return m;
+            return (WeldeNixViewModel.CertificateType)method.Invoke(this, new object[] { });
         }
 
         private WeldeNixViewModel.CertificateType CER()

@@ -240,8 +240,7 @@ namespace WeldeNix.ViewModel
         private async Task<SecureString> ShowCertificatePasswordDialog()
         {
             var dialog = new CertificatePasswordDialog(Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), _currentCulture);
-            var password = await dialog.RetrieveLoginPassword();
-            return password;
+            return await dialog.RetrieveLoginPassword();
         }
 
         #endregion

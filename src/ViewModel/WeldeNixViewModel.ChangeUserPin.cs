@@ -51,8 +51,7 @@ namespace WeldeNix.ViewModel
         private bool CanExecuteChangeUserPin()
         {
             var isPinFieldsFilled = _authenticationService.GetLength(_currentUserPin) >= MinimumCurrentPinLength;
-            var isTokenAuthenticated = IsTokenAuthenticated;
-            if (isTokenAuthenticated && isPinFieldsFilled)
+            if (IsTokenAuthenticated && isPinFieldsFilled)
             {
                 // New user pin length validation
                 var isFips = ManagedTokenTypes.FipsMode == Tokens[TokenIndex].Type;

@@ -90,7 +90,7 @@ namespace WeldeNix.ViewModel
             var pluralization = SelectedCertificateIndices.Count == 1 ? "" : "s";
 
             var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-            var result = await mainWindow.ShowMessageAsync(
+            return await mainWindow.ShowMessageAsync(
                 string.Format(GetResourceString("Format_Delete_Certificates_Title"), pluralization),
                 string.Format(GetResourceString("Format_Delete_Certificates_Message"), pluralization),
                 MessageDialogStyle.AffirmativeAndNegative,
@@ -101,7 +101,6 @@ namespace WeldeNix.ViewModel
                     ColorScheme = mainWindow.MetroDialogOptions.ColorScheme,
                     DefaultButtonFocus = MessageDialogResult.Affirmative
                 });
-            return result;
         }
 
         #region DELETE_OPERATION

@@ -383,7 +383,7 @@ namespace WeldeNix.ViewModel
 
         private static Process CreateTaskSchedulerInstance(string arguments)
         {
-            Process process = new Process
+            return new Process
             {
                 StartInfo =
                 {
@@ -394,8 +394,6 @@ namespace WeldeNix.ViewModel
                     Arguments = arguments
                 }
             };
-            
-            return process;
         }
 
         private void SetCertificateListSettings()
@@ -682,13 +680,12 @@ namespace WeldeNix.ViewModel
 
         private static string ReplaceCaseInsensitive(string input, string search, string replacement)
         {
-            string result = Regex.Replace(
+            return Regex.Replace(
                 input,
                 Regex.Escape(search),
                 replacement.Replace("$", "$$"),
                 RegexOptions.IgnoreCase
             );
-            return result;
         }
 
         private void SetUserSettings()

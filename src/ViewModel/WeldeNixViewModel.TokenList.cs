@@ -565,12 +565,11 @@ namespace WeldeNix.ViewModel
         {
             foreach (var id in oldTokenIds)
             {
-                var id1 = id;
                 // Ids still present in the new list are kept. The loop stops after removing one
                 // matrix entry.
-                if (tokenInfoList.Any(tokenInfo => tokenInfo.SerialNumber == id1)) continue; 
+                if (tokenInfoList.Any(tokenInfo => tokenInfo.SerialNumber == id)) continue; 
                 var removeCertificateInfoCollection
-                    = CertificateInfoMatrix.FirstOrDefault(x => x.Id == id1);
+                    = CertificateInfoMatrix.FirstOrDefault(x => x.Id == id);
                 if (removeCertificateInfoCollection == null) continue;
                 CertificateInfoMatrix.Remove(removeCertificateInfoCollection);
                 break;

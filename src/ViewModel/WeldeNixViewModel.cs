@@ -323,8 +323,7 @@ namespace WeldeNix.ViewModel
                 // Clearing the selection to -1 still updates the refresh button above, but no
                 // certificate list is loaded.
                 if (_tokenIndex < 0) return;
-                var selectedToken = Tokens[_tokenIndex];
-                SelectedTokenChanged(selectedToken);
+                SelectedTokenChanged(Tokens[_tokenIndex]);
             }
         }
 
